@@ -48,7 +48,7 @@ namespace WelnoVan
 
             try
             {
-                var responseAsString = await _httpClient.GetStringAsync("https://obdavo.example/api/v1/store/catalog/");
+                var responseAsString = await _httpClient.GetStringAsync("https://obdavo.com/api/v1/store/catalog/");
                 var replacedResponse = JsonSerializer.Deserialize<CatalogResponse>(responseAsString, _jsonOptions);
                 if (replacedResponse != null)
                 {
@@ -160,7 +160,7 @@ namespace WelnoVan
                 "application/json"
             );
 
-            var response = await _httpClient.PostAsync("https://obdavo.example/api/v1/store/checkout/", jsonContent);
+            var response = await _httpClient.PostAsync("https://obdavo.com/api/v1/store/checkout/", jsonContent);
 
             if (response.IsSuccessStatusCode)
             {
@@ -213,7 +213,7 @@ namespace WelnoVan
                         using var client = new HttpClient(handler);
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
-                        var downloadUrl = $"https://obdavo.example/api/v1/store/catalog/{sku}/download/";
+                        var downloadUrl = $"https://obdavo.com/api/v1/store/catalog/{sku}/download/";
                         var response = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
 
                         if (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.Moved)
