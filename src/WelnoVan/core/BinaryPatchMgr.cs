@@ -160,8 +160,11 @@ namespace WelnoVan.Core
                             }
                             else
                             {
+                                string originalPath = result.Game.GamePath;
+                                result.Game.GamePath = selectedPath;
                                 if (!result.Game.Validate())
                                 {
+                                    result.Game.GamePath = originalPath;
                                     messageText = $"No se encuentra a {result.Game.GameDisplayName} v{result.Manifest.VersionFrom} en:\n{selectedPath}\n\n¿Deseas buscar la carpeta nuevamente?";
                                     continue;
                                 }
@@ -170,12 +173,12 @@ namespace WelnoVan.Core
 
                                 if (newVersion != result.Manifest.VersionFrom)
                                 {
+                                    result.Game.GamePath = originalPath;
                                     messageText = $"La carpeta elegida contiene la v{newVersion}, pero este paquete es para la v{result.Manifest.VersionFrom}.\n\n¿Deseas intentar buscar la carpeta correcta de nuevo?";
                                     continue;
                                 }
                                 else
                                 {
-                                    result.Game.GamePath = selectedPath;
                                     RegistryManager.Games.Path.Save(result.Game.GameId, selectedPath);
                                 }
                             }
