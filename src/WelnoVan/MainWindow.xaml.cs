@@ -870,6 +870,7 @@ namespace WelnoVan
             }
 
             // Fallback: Intentar con el Refresh Token
+            bool isServerUnreachable = false;
             if (displayName == null)
             {
                 try
@@ -893,6 +894,7 @@ namespace WelnoVan
                         displayName = await GetUserProfileAsync(client, newAccess);
                     }
                 }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { isServerUnreachable = true; }
                 catch (Exception) { }
             }
 
@@ -907,6 +909,7 @@ namespace WelnoVan
             // Falla en la validación o no existe sesión activa
             LauncherCore.IsAuthenticated = false;
             LauncherCore.LastAuthValidationTime = 0;
+            if (isServerUnreachable) return false; // Sin conexión con obdavo.com: se conservan los tokens para validarlos más tarde
             SetLoggedOutUI();
             return false;
         }

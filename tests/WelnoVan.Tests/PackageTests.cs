@@ -55,7 +55,9 @@ namespace WelnoVan.Tests
 
             var result = BinaryPatchMgr.Validate(lbp);
             Assert.Equal(PatchError.Success, result.Code);
-            await UpdateHelper.ProcessPackage(lbp, result.Manifest!, LauncherCore.CurrentExePath);
+            // Solo una instalación sin error permite seguir con el siguiente paso de la ruta
+            bool installed = await UpdateHelper.ProcessPackage(lbp, result.Manifest!, LauncherCore.CurrentExePath);
+            Assert.Equal(DialogTitles.Count == 0, installed);
             return File.ReadAllText(Path.Combine(Game.GamePath, "data.bin"));
         }
 

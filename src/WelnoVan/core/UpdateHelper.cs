@@ -122,7 +122,8 @@ namespace WelnoVan.Core
 
                     if (File.Exists(oldExePath)) File.Delete(oldExePath);
                     File.Move(currentExePath, oldExePath);
-                    File.Move(tempExePath, currentExePath);
+                    try { File.Move(tempExePath, currentExePath); }
+                    catch { File.Move(oldExePath, currentExePath); throw; } // Restaurar el launcher actual
 
                     LauncherCore.TriggerUI(LauncherCore.GameUIAction.UpdateStatusText, "Reiniciando el launcher para actualizar...");
                     LauncherCore.TriggerUI(LauncherCore.GameUIAction.UpdateProgress, 100, 100);
@@ -269,7 +270,8 @@ namespace WelnoVan.Core
                         throw new Exception($"Error {action.Code}: {action.Message}");
                     }
 
-                    await ProcessPackage(localLbpPath, action.Manifest, currentExePath);
+                    // Si falla la instalación de un paso no se aplican los siguientes (ProcessPackage ya mostró el error)
+                    if (!await ProcessPackage(localLbpPath, action.Manifest, currentExePath)) return;
 
                     if (File.Exists(localLbpPath))
                     {
@@ -292,10 +294,10 @@ namespace WelnoVan.Core
             }
         }
 
-        public static async Task ProcessPackage(string lbpFilePath, LbpManifest manifest, string currentExePath)
+        public static async Task<bool> ProcessPackage(string lbpFilePath, LbpManifest manifest, string currentExePath)
         {
             var game = LauncherCore.GetActiveGame();
-            if (string.IsNullOrEmpty(game.GamePath) || !Directory.Exists(game.GamePath)) return;
+            if (string.IsNullOrEmpty(game.GamePath) || !Directory.Exists(game.GamePath)) return false;
 
             try
             {
@@ -453,6 +455,7 @@ namespace WelnoVan.Core
                 LauncherCore.TriggerUI(LauncherCore.GameUIAction.UpdateProgress, 100, 100);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
+                return true;
             }
             catch (Exception ex)
             {
@@ -460,6 +463,7 @@ namespace WelnoVan.Core
                 LauncherCore.TriggerUI(LauncherCore.GameUIAction.UpdateProgress, 0, 0);
                 LauncherCore.IsReadyToPlay = false;
                 await LauncherCore.ShowDialog("Detalles:\n" + ex.Message, "Error al procesar el paquete", LauncherCore.DialogType.Normal, null);
+                return false;
             }
         }
 
