@@ -264,14 +264,14 @@ namespace WelnoVan.Core
                     string localLbpPath = Path.Combine(parentCacheDir, $"{game.GameId}_v{patch.VersionFrom}-v{patch.VersionTo}.lbp");
                     await DownloadManager.ProcessDownload("Game", game.GameId, patch.DownloadUrl, localLbpPath, patch.VersionTo);
 
-                    var action = BinaryPatchMgr.Validate(localLbpPath);
-                    if (action.Code != PatchError.Success || action.Manifest == null)
+                    var result = BinaryPatchMgr.Validate(localLbpPath);
+                    if (result.Code != PatchError.Success || result.Manifest == null)
                     {
-                        throw new Exception($"Error {action.Code}: {action.Message}");
+                        throw new Exception($"Error {result.Code}: {result.Message}");
                     }
 
                     // Si falla la instalación de un paso no se aplican los siguientes (ProcessPackage ya mostró el error)
-                    if (!await ProcessPackage(localLbpPath, action.Manifest, currentExePath)) return;
+                    if (!await ProcessPackage(localLbpPath, result.Manifest, currentExePath)) return;
 
                     if (File.Exists(localLbpPath))
                     {

@@ -49,18 +49,18 @@ namespace WelnoVan
             try
             {
                 var responseAsString = await _httpClient.GetStringAsync("https://obdavo.com/api/v1/store/catalog/");
-                var replacedResponse = JsonSerializer.Deserialize<CatalogResponse>(responseAsString, _jsonOptions);
-                if (replacedResponse != null)
+                var catalogResponse = JsonSerializer.Deserialize<CatalogResponse>(responseAsString, _jsonOptions);
+                if (catalogResponse != null)
                 {
-                    if (replacedResponse.Catalog != null)
+                    if (catalogResponse.Catalog != null)
                     {
-                        _catalogItems = replacedResponse.Catalog;
+                        _catalogItems = catalogResponse.Catalog;
                         PopulateCategoryFilter();
                         ApplyCategoryFilter();
                     }
 
-                    if (replacedResponse.Games != null)
-                        GamesItemsControl.ItemsSource = replacedResponse.Games;
+                    if (catalogResponse.Games != null)
+                        GamesItemsControl.ItemsSource = catalogResponse.Games;
                 }
             }
             catch (Exception)
