@@ -854,7 +854,7 @@ namespace WelnoVan
             }
 
             // Se evita verificar la sesión del usuario con cada inicio/apertura de la tienda
-            int currentMinutes = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalMinutes;
+            int currentMinutes = (int)DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalMinutes;
             if (LauncherCore.IsAuthenticated && (currentMinutes - LauncherCore.LastAuthValidationTime) < LauncherConfig.AuthValidationThresholdMinutes)
             {
                 return true;

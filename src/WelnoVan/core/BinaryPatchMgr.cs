@@ -72,11 +72,11 @@ namespace WelnoVan.Core
                 }
                 else if (manifest.VersionFrom.Equals("0.0.0.0") && Directory.GetFileSystemEntries(game.GamePath).Length == 0)
                 {
-                    return new ValidationResult(0, "OK", game, manifest);
+                    return new ValidationResult(PatchError.Success, "OK", game, manifest);
                 }
                 else if (game.Validate() && game.GetVersion() == manifest.VersionFrom)
                 {
-                    return new ValidationResult(0, "OK", game, manifest);
+                    return new ValidationResult(PatchError.Success, "OK", game, manifest);
                 }
 
                 return new ValidationResult(5, $"No puedes instalar este paquete en la carpeta de {game.GameDisplayName} que tienes configurada actualmente.", game, manifest);
@@ -199,7 +199,7 @@ namespace WelnoVan.Core
                 }
             }
 
-            if (result.Code == 0)
+            if (result.Code == PatchError.Success)
             {
                 if (result.Game == null || result.Manifest == null)
                 {
